@@ -1,3 +1,5 @@
+using System;
+
 namespace ralnorio
 {
     /// <summary>
@@ -50,7 +52,7 @@ namespace ralnorio
             byte[] state = new byte[16];
             for (int block = 0; block < output.Length; block += 16)
             {
-                System.Array.Copy(data, offset + block, state, 0, 16);
+                Array.Copy(data, offset + block, state, 0, 16);
                 AddRoundKey(state, roundKeys, rounds);
                 for (int round = rounds - 1; round >= 0; round--)
                 {

@@ -27,7 +27,7 @@ namespace ralnorio
         private readonly string _password;
         private readonly Dictionary<int, XrefEntry> _xref = new Dictionary<int, XrefEntry>();
         private readonly Dictionary<int, object> _objects = new Dictionary<int, object>();
-        private Dictionary<string, object> _trailer = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> _trailer = new Dictionary<string, object>();
         private StandardSecurity _security;
         private bool _rebuilt;
 
