@@ -123,11 +123,11 @@ namespace ralnorio.Tests
         [Fact]
         public void FormsAreWalkedWithTheirResourcesButNotWithinThemselves()
         {
-            List<Tuple<int, Bitmap>> images = TestPdf.Extract(TestPdf.Pages("<< /XObject << /Loop 3 0 R >> >>", new[] { "/Loop Do" },
+            List<Tuple<int, Bitmap>> images = TestPdf.Extract(TestPdf.Pages("<< /XObject << /Loop 3 0 R >> >>", new[] { "/Loop Do /Loop Do" },
                 TestPdf.Stream("/Subtype /Form /Resources << /XObject << /Self 3 0 R /Inner 4 0 R /Gray 5 0 R >> >>", TestPdf.Latin1.GetBytes("/Self Do /Inner Do")),
                 TestPdf.Stream("/Subtype /Form", TestPdf.Latin1.GetBytes("/Gray Do")),
                 TestPdf.Stream("/Subtype /Image /Width 1 /Height 1 /ColorSpace /DeviceGray /BitsPerComponent 8", new byte[] { 0x33 })));
-            Assert.Equal("333333", TestPdf.Pixels(Assert.Single(images).Item2));
+            Assert.Equal(new[] { "333333", "333333" }, images.Select(image => TestPdf.Pixels(image.Item2)));
         }
 
         [Fact]
