@@ -241,42 +241,10 @@ namespace ralnorio
 
         private byte[] ReadHexString()
         {
-            Position++;
-            MemoryStream text = new MemoryStream();
-            int high = -1;
-            while (Position < _data.Length && _data[Position] != '>')
-            {
-                int digit = HexValue(_data[Position++]);
-                if (digit < 0)
-                {
-                    continue;
-                }
-                if (high < 0)
-                {
-                    high = digit;
-                }
-                else
-                {
-                    text.WriteByte((byte)(high * 16 + digit));
-                    high = -1;
-                }
-            }
-            Position++;
-            if (high >= 0)
-            {
-                text.WriteByte((byte)(high * 16));
-            }
-            return text.ToArray();
-        }
-
-        internal static int HexValue(int c)
-        {
-            if (c >= '0' && c <= '9')
-            {
-                return c - '0';
-            }
-            c |= 32;
-            return c >= 'a' && c <= 'f' ? c - 'a' + 10 : -1;
+            byte[] text = StreamFilters.DecodeAsciiHex(_data, ++Position);
+            int end = Array.IndexOf(_data, (byte)'>', Position);
+            Position = end < 0 ? _data.Length : end + 1;
+            return text;
         }
 
         private object ReadDictionary()

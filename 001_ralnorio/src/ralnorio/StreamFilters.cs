@@ -57,7 +57,7 @@ namespace ralnorio
                 case StreamKind.RunLength:
                     return DecodeRunLength(data);
                 case StreamKind.AsciiHex:
-                    return DecodeAsciiHex(data);
+                    return DecodeAsciiHex(data, 0);
                 default:
                     return DecodeAscii85(data);
             }
@@ -251,13 +251,17 @@ namespace ralnorio
             return output.ToArray();
         }
 
-        private static byte[] DecodeAsciiHex(byte[] data)
+        /// <summary>
+        /// Hex digit pairs from start up to '>', other characters passed over; a last lone digit
+        /// counts as if 0 followed it. The parser reads hex strings with it too.
+        /// </summary>
+        internal static byte[] DecodeAsciiHex(byte[] data, int start)
         {
             MemoryStream output = new MemoryStream();
             int high = -1;
-            for (int i = 0; i < data.Length && data[i] != '>'; i++)
+            for (int i = start; i < data.Length && data[i] != '>'; i++)
             {
-                int digit = PdfParser.HexValue(data[i]);
+                int digit = HexValue(data[i]);
                 if (digit >= 0 && high < 0)
                 {
                     high = digit;
@@ -273,6 +277,16 @@ namespace ralnorio
                 output.WriteByte((byte)(high * 16));
             }
             return output.ToArray();
+        }
+
+        private static int HexValue(int c)
+        {
+            if (c >= '0' && c <= '9')
+            {
+                return c - '0';
+            }
+            c |= 32;
+            return c >= 'a' && c <= 'f' ? c - 'a' + 10 : -1;
         }
 
         /// <summary>
