@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using BitMiracle.LibJpeg.Classic;
 using Xunit;
 
 namespace ralnorio.Tests
@@ -88,6 +89,31 @@ namespace ralnorio.Tests
             Assert.Equal("ababab cdcdcd efefef 101010", Gray("/Width 4 /Height 1 /Filter /AHx", Encoding.ASCII.GetBytes("ab cd\nef 1>")));
         }
 
+        /// <summary>
+        /// A 16x8 CMYK JPEG file at quality 100 whose left half holds the samples left and whose
+        /// right half holds right.
+        /// </summary>
+        private static byte[] CmykJpeg(byte[] left, byte[] right)
+        {
+            jpeg_compress_struct compressor = new jpeg_compress_struct();
+            MemoryStream jpeg = new MemoryStream();
+            compressor.jpeg_stdio_dest(jpeg);
+            compressor.Image_width = 16;
+            compressor.Image_height = 8;
+            compressor.Input_components = 4;
+            compressor.In_color_space = J_COLOR_SPACE.JCS_CMYK;
+            compressor.jpeg_set_defaults();
+            compressor.jpeg_set_quality(100, true);
+            compressor.jpeg_start_compress(true);
+            byte[][] row = { Enumerable.Range(0, 16).SelectMany(x => x < 8 ? left : right).ToArray() };
+            for (int y = 0; y < 8; y++)
+            {
+                compressor.jpeg_write_scanlines(row, 1);
+            }
+            compressor.jpeg_finish_compress();
+            return jpeg.ToArray();
+        }
+
         [Fact]
         public void ColourSpacesBitDepthsAndDecodeArrays()
         {
@@ -98,6 +124,10 @@ namespace ralnorio.Tests
             Assert.Equal("ff00ff 00ffff", Single(TestPdf.Image("/Width 2 /Height 1 /ColorSpace [/CalRGB << /WhitePoint [0.95 1 1.09] >>] /BitsPerComponent 8 /Decode [1 0 0 1 1 0]",
                 new byte[] { 0, 0, 0, 255, 255, 0 })));
             Assert.Equal("ffffff 00ffff 000000", Single(TestPdf.Image("/Width 3 /Height 1 /ColorSpace /DeviceCMYK /BitsPerComponent 8", new byte[] { 0, 0, 0, 0, 255, 0, 0, 0, 0, 0, 0, 255 })));
+            // A JPEG file's inverted CMYK samples, as Adobe writes them, are turned back by /Decode.
+            string cmykRow = string.Join(" ", Enumerable.Repeat("ff00ff", 8).Concat(Enumerable.Repeat("333300", 8)));
+            Assert.Equal(string.Join(" ", Enumerable.Repeat(cmykRow, 8)), Single(TestPdf.Image("/Width 16 /Height 8 /ColorSpace /DeviceCMYK /BitsPerComponent 8 /Filter /DCTDecode /Decode [1 0 1 0 1 0 1 0]",
+                CmykJpeg(new byte[] { 255, 0, 255, 255 }, new byte[] { 255, 255, 0, 51 }))));
             Assert.Equal("102030", Single(TestPdf.Pages("<< /XObject << /Im 3 0 R >> >>", new[] { "/Im Do" },
                 TestPdf.Stream("/Subtype /Image /Width 1 /Height 1 /ColorSpace [/ICCBased 4 0 R] /BitsPerComponent 8", new byte[] { 16, 32, 48 }),
                 TestPdf.Stream("/N 3", new byte[0]))));
