@@ -92,10 +92,14 @@ namespace ralnorio
             byte[] plain, result;
             try
             {
-                // The whole file is read into one buffer sized from its length; the cast to int
+                // The whole file is read into one buffer sized from its length; an array of bytes
                 // limits this to files under 2 GB.
                 plain = new byte[stream.Length];
-                stream.Read(plain, 0, (int)stream.Length);
+                int offset = 0, count;
+                while (offset < plain.Length && (count = stream.Read(plain, offset, plain.Length - offset)) > 0)
+                {
+                    offset += count;
+                }
                 engine = new CipherEngine();
                 byte[] encrypted = engine.Encrypt(key, plain);
                 engine.Clear();
