@@ -312,63 +312,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool CanEnterManagedCode()
     {
-        int num;
-        if (_loaderState == uint.MaxValue)
-        {
-            num = 0;
-        }
-        else
-        {
-            num = 1;
-        }
-        if (num == 0)
-        {
-            return true;
-        }
-        int num2;
-        if (_vtableState == uint.MaxValue)
-        {
-            num2 = 0;
-        }
-        else
-        {
-            num2 = 1;
-        }
-        byte b;
-        if (num2 != 0)
-        {
-            b = 1;
-        }
-        else
-        {
-            byte b2;
-            if (_loaderState == 1u)
-            {
-                b2 = 1;
-            }
-            else
-            {
-                b2 = 0;
-            }
-            if (b2 == 0)
-            {
-                byte b3;
-                if (_loaderState == 0u)
-                {
-                    b3 = 1;
-                }
-                else
-                {
-                    b3 = 0;
-                }
-                b = b3;
-            }
-            else
-            {
-                b = 1;
-            }
-        }
-        return b != 0;
+        return _loaderState == uint.MaxValue || _vtableState != uint.MaxValue || _loaderState == 1u || _loaderState == 0u;
     }
 
     internal unsafe static int KeepAliveCallback(void* context)
@@ -384,16 +328,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsNativeInitialization()
     {
-        byte b;
-        if (!(IsNativeLoaded() && !_nativeStarted) && (!IsVtableLoaded() || _vtableStarted || _currentStage != ralnorio.NativeStage.Uninitialized))
-        {
-            b = 0;
-        }
-        else
-        {
-            b = 1;
-        }
-        return b != 0;
+        return (IsNativeLoaded() && !_nativeStarted) || (IsVtableLoaded() && !_vtableStarted && _currentStage == ralnorio.NativeStage.Uninitialized);
     }
 
     internal static void ResetInitCount()
@@ -501,7 +436,7 @@ internal partial class Module1
         }
         catch
         {
-            ThrowNestedModuleLoadException(innerException, (Exception)null);
+            ThrowNestedModuleLoadException(innerException, null);
         }
     }
 
@@ -548,9 +483,9 @@ internal partial class Module1
         {
             if (acquired)
             {
-                Cleanup(loader, (Exception)null);
+                Cleanup(loader, null);
             }
-            ThrowModuleLoadException(GetMessage((ralnorio.MessageHandle*)loader), (Exception)null);
+            ThrowModuleLoadException(GetMessage((ralnorio.MessageHandle*)loader), null);
         }
     }
 
@@ -940,7 +875,7 @@ internal partial class Module1
                 return (ralnorio.Function*)result;
             }
             done = true;
-            return (ralnorio.Function*)(long)ptr;
+            return (ralnorio.Function*)ptr;
         }
         finally
         {
@@ -981,7 +916,7 @@ internal partial class Module1
                 return (ralnorio.Function*)result;
             }
             done = true;
-            return (ralnorio.Function*)(long)ptr;
+            return (ralnorio.Function*)ptr;
         }
         finally
         {
@@ -1019,7 +954,7 @@ internal partial class Module1
                 return (ralnorio.Function*)result;
             }
             done = true;
-            return (ralnorio.Function*)(long)ptr;
+            return (ralnorio.Function*)ptr;
         }
         finally
         {
@@ -1048,7 +983,7 @@ internal partial class Module1
                 return (ralnorio.Function*)result;
             }
             done = true;
-            return (ralnorio.Function*)(long)ptr;
+            return (ralnorio.Function*)ptr;
         }
         finally
         {
@@ -1314,7 +1249,7 @@ internal partial class Module1
                 return result;
             }
             done = true;
-            return (ralnorio.ImageColorMap*)(long)ptr;
+            return ptr;
         }
         finally
         {
@@ -1331,14 +1266,13 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void GetGray(ralnorio.DeviceGrayColorSpace* colorSpace, ralnorio.ColorValue* color, int* gray)
     {
-        int num = *(int*)color;
-        if (num < 0)
+        int component = *(int*)color;
+        if (component < 0)
         {
             *gray = 0;
             return;
         }
-        int num2 = ((num <= 65536) ? num : 65536);
-        *gray = num2;
+        *gray = (component <= 65536) ? component : 65536;
     }
 
     internal unsafe static void GetDefaultColor(ralnorio.DeviceGrayColorSpace* colorSpace, ralnorio.ColorValue* color)
@@ -1351,14 +1285,13 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void GetGray(ralnorio.CalGrayColorSpace* colorSpace, ralnorio.ColorValue* color, int* gray)
     {
-        int num = *(int*)color;
-        if (num < 0)
+        int component = *(int*)color;
+        if (component < 0)
         {
             *gray = 0;
             return;
         }
-        int num2 = ((num <= 65536) ? num : 65536);
-        *gray = num2;
+        *gray = (component <= 65536) ? component : 65536;
     }
 
     internal unsafe static void GetDefaultColor(ralnorio.CalGrayColorSpace* colorSpace, ralnorio.ColorValue* color)
@@ -1419,7 +1352,7 @@ internal partial class Module1
                 return (ralnorio.Shading*)result;
             }
             done = true;
-            return (ralnorio.Shading*)(long)ptr;
+            return (ralnorio.Shading*)ptr;
         }
         finally
         {
@@ -1443,7 +1376,7 @@ internal partial class Module1
                 return (ralnorio.Shading*)result;
             }
             done = true;
-            return (ralnorio.Shading*)(long)ptr;
+            return (ralnorio.Shading*)ptr;
         }
         finally
         {
@@ -1467,7 +1400,7 @@ internal partial class Module1
                 return (ralnorio.Shading*)result;
             }
             done = true;
-            return (ralnorio.Shading*)(long)ptr;
+            return (ralnorio.Shading*)ptr;
         }
         finally
         {
@@ -1491,7 +1424,7 @@ internal partial class Module1
                 return (ralnorio.Shading*)result;
             }
             done = true;
-            return (ralnorio.Shading*)(long)ptr;
+            return (ralnorio.Shading*)ptr;
         }
         finally
         {
@@ -1515,7 +1448,7 @@ internal partial class Module1
                 return (ralnorio.Shading*)result;
             }
             done = true;
-            return (ralnorio.Shading*)(long)ptr;
+            return (ralnorio.Shading*)ptr;
         }
         finally
         {
@@ -1528,32 +1461,31 @@ internal partial class Module1
 
     /// <summary>
     /// Square-and-multiply, taking about log2(|exponent|) squarings. For value 2 and exponent 5
-    /// (binary 101), num2 becomes 2, then 2 · 16 = 32. Exponent 0 returns 1.0, and a negative
+    /// (binary 101), product becomes 2, then 2 · 16 = 32. Exponent 0 returns 1.0, and a negative
     /// exponent returns the reciprocal.
     /// </summary>
     internal static double IntegerPower(double value, int exponent)
     {
         // For int.MinValue the negation wraps back to int.MinValue, but the uint cast still gives
         // 2147483648, the correct magnitude.
-        uint num = ((exponent >= 0) ? ((uint)exponent) : ((uint)(-exponent)));
-        double num2 = 1.0;
+        uint magnitude = (exponent >= 0) ? (uint)exponent : (uint)(-exponent);
+        double product = 1.0;
         while (true)
         {
-            if ((num & 1) != 0)
+            if ((magnitude & 1) != 0)
             {
-                num2 = num2 * value;
+                product = product * value;
             }
-            num >>= 1;
+            magnitude >>= 1;
             // The loop stops before the final squaring, so value is never squared once more than
             // needed. That extra square could overflow to infinity without affecting the result.
-            if (num == 0)
+            if (magnitude == 0)
             {
                 break;
             }
             value *= value;
         }
-        double result = ((exponent < 0) ? (1.0 / num2) : num2);
-        return result;
+        return (exponent < 0) ? (1.0 / product) : product;
     }
 
     /// <summary>
@@ -1886,7 +1818,7 @@ internal partial class Module1
                 return result;
             }
             done = true;
-            return (ralnorio.BitmapSegment*)(long)ptr;
+            return ptr;
         }
         finally
         {
@@ -2203,10 +2135,10 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int Compare(ralnorio.IndexEntry* first, ralnorio.IndexEntry* second)
     {
-        int num = CompareCode(first, second);
-        if (num != 0)
+        int order = CompareCode(first, second);
+        if (order != 0)
         {
-            return num;
+            return order;
         }
         return CompareName(first, second);
     }
@@ -2217,14 +2149,14 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int CompareEntries(void* first, void* second)
     {
-        ralnorio.IndexEntry* entry = (ralnorio.IndexEntry*)(*(long*)first);
-        ralnorio.IndexEntry* entry2 = (ralnorio.IndexEntry*)(*(long*)second);
-        int num = CompareName(entry, entry2);
-        if (num != 0)
+        ralnorio.IndexEntry* firstEntry = (ralnorio.IndexEntry*)(*(long*)first);
+        ralnorio.IndexEntry* secondEntry = (ralnorio.IndexEntry*)(*(long*)second);
+        int order = CompareName(firstEntry, secondEntry);
+        if (order != 0)
         {
-            return num;
+            return order;
         }
-        return CompareCode(entry, entry2);
+        return CompareCode(firstEntry, secondEntry);
     }
 
     /// <summary>
