@@ -50,9 +50,8 @@ namespace ralnorio
         /// </summary>
         public static CipherKey LoadKey(string path, TextContent contentType)
         {
-            CipherKey key;
+            CipherKey key = null;
             StreamReader reader = null;
-            key = null;
             try
             {
                 reader = new StreamReader(path);
@@ -101,9 +100,8 @@ namespace ralnorio
                     offset += count;
                 }
                 engine = new CipherEngine();
-                byte[] encrypted = engine.Encrypt(key, plain);
+                result = engine.Encrypt(key, plain);
                 engine.Clear();
-                result = encrypted;
             }
             catch (Exception cipherError)
             {
@@ -125,9 +123,8 @@ namespace ralnorio
             try
             {
                 engine = new CipherEngine();
-                byte[] decrypted = engine.Decrypt(key, data);
+                result = engine.Decrypt(key, data);
                 engine.Clear();
-                result = decrypted;
             }
             catch (Exception error)
             {
